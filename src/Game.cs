@@ -10,11 +10,12 @@ namespace DeskSwarm;
 
 /// <summary>Reads the game's own things and moves the local player.</summary>
 /// <remarks>Every access to a game member that may have been renamed goes through here, so breakage is found in one place.</remarks>
-internal static class Game
+internal static partial class Game
 {
     /// <summary>
     /// Bound by name to the game's private fields, so a rename there shows up here.
     /// </summary>
+    /// <remarks>The API's privates, read without probing their names at every call.</remarks>
     static readonly AccessTools.FieldRef<PlayerFocusController, Vector3> PreFocusPosition =
         AccessTools.FieldRefAccess<PlayerFocusController, Vector3>("_preFocusPosition");
 
@@ -25,9 +26,11 @@ internal static class Game
         AccessTools.FieldRefAccess<PlayerFocusController, FocusAreaController>("_activeFocusAreaController");
 
     /// <summary>The build index of the lobby.</summary>
+    /// <remarks>The "World" scene, where the desk and the other people live.</remarks>
     const int WorldScene = 2;
 
     /// <summary>Whether we're in the world (as opposed to the menu or a loading screen).</summary>
+    /// <remarks>True while the active scene is the World scene.</remarks>
     public static bool InWorld => SceneManager.GetActiveScene().buildIndex == WorldScene;
 
     /// <summary>The local player, or null before the world has loaded.</summary>
@@ -35,7 +38,8 @@ internal static class Game
     {
         get
         {
-            // Null outside the world scene even while the channel manager exists.
+            // Outside the World scene this is null even if the channel manager still exists.
+            // MyMovement has no such scene check.
             if (!InWorld) return null;
 
             var manager = NetworkSingleton<TextChannelManager>.I;
@@ -57,6 +61,8 @@ internal static class Game
     public static bool CanFly(PlayerFocusController me)
     {
         // The focus area is checked both through the public property and the private field.
+        // Both the public focus area and the private active one must be empty. A desk held by
+        // either one can't fly.
         return me != null
             && me.IsFocus
             && me.CurrentFocusAreaController == null
@@ -73,13 +79,20 @@ internal static class Game
         var transform = me.transform;
 
         // A jump of more than two metres puts the tail back to rest afterwards.
+        // The 4 in the jump test below is a squared distance, so only a move of more than 2 metres
+        // counts as a jump. A 3 metre move gives 9 and resets the tail; a 1.5 metre move gives
+        // 2.25 and doesn't.
         var corrected = (transform.position - position).sqrMagnitude > 4;
 
         // The jump is measured before this move.
+        // How far the desk jumped, measured before it moves: a jump wants the tail put in its
+        // rest pose, or it stretches behind the desk.
         transform.SetPositionAndRotation(position, rotation);
 
         PreFocusPosition(me) = position;
         // Only the yaw is kept, so standing up is level even from a tilted desk.
+        // Only the yaw is stored here, so any tilt in rotation never becomes the way the seated
+        // desk faces. A rotation of yaw 90 pitched 10° forward is stored as (0, 90, 0).
         PreFocusRotation(me) = Quaternion.Euler(0, yaw, 0);
 
         if (corrected)
@@ -88,6 +101,8 @@ internal static class Game
         }
 
         // Lets the camera follow this frame rather than the next.
+        // When the camera follows this desk, let it catch up now rather than a frame later.
+        // Update is called directly, and only when the camera is following this exact transform.
         var follow = MonoSingleton<FollowScript>.I;
         if (follow != null && follow.FollowTarget == transform)
         {
@@ -96,6 +111,10 @@ internal static class Game
     }
 
     /// <summary>The yaw of the camera rig, in degrees.</summary>
+    /// <remarks>
+    /// The yaw of the camera, which is what swarm headings are measured against:
+    /// the player follower's when there is one, else the main camera's.
+    /// </remarks>
     /// <remarks>Falls back to the main camera's yaw, or 0 when there is none.</remarks>
     public static float CameraYaw()
     {
@@ -106,6 +125,8 @@ internal static class Game
         {
             return rig.eulerAngles.y;
         }
+
+        // The follower wins when present. With neither a follower nor a main camera the yaw is 0.
 
         var camera = Camera.main;
         return camera != null ? camera.transform.eulerAngles.y : 0;
@@ -126,11 +147,16 @@ internal static class Game
             movement.StopCameraRotationRoutine();
 
             // The focus routine is cleared along with it.
+            // The focus routine is cleared after the rotation stops.
             movement.CameraFocusRoutine = null;
         }
     }
 
     /// <summary>The world height the game treats as the sea.</summary>
+    /// <remarks>
+    /// SwimPosY, the height of the water surface. float.MinValue when the settings asset isn't
+    /// loaded, which makes `root.y < SeaLevel` false, so the answer when we don't know is "not swimming".
+    /// </remarks>
     public static float SeaLevel
     {
         get
@@ -140,151 +166,4 @@ internal static class Game
             return settings != null ? settings.SwimPosY : float.MinValue;
         }
     }
-
-    #region Input
-
-    /// <summary>Whether the game's own control manager is waving input away.</summary>
-    public static bool KeysBusy()
-    {
-        var task = MonoSingleton<TaskManager>.I;
-        // A missing TaskManager counts as busy, so no keys act before it exists.
-        return task == null || task.IsCancelInputs() || task.LockState != LockState.Unlocked;
-    }
-
-    /// <summary>Whether the player is typing into an <c>InputField</c> (chat, search boxes, …).</summary>
-    public static bool IsTyping()
-    {
-        var task = MonoSingleton<TaskManager>.I;
-        return task != null && task.IsWriting;
-    }
-
-    /// <summary>The key the game uses to stand up from a seat.</summary>
-    /// <remarks>Read from the game's settings; Space when they can't be read.</remarks>
-    public static KeyCode StandUpKey()
-    {
-        try
-        {
-            // Any failure along the chain, including a missing key entry, falls back to Space.
-            return MonoSingleton<DataManager>.I.SettingsData.Keys[KeyType.Focus].Item1;
-        }
-        catch (Exception)
-        {
-            return KeyCode.Space;
-        }
-    }
-
-    #endregion
-
-    #region Player lookup
-
-    static ulong _lastId;
-    static string _lastIdText;
-
-    /// <summary>The game's controller for the player with this Steam ID, if it's in the lobby and has spawned.</summary>
-    /// <remarks>
-    /// Players are stored by Steam ID as a string, so the ID is matched as text.
-    /// </remarks>
-    public static PlayerController PlayerOf(ulong steamId)
-    {
-        try
-        {
-            var panel = NetworkSingleton<PlayerPanelController>.I;
-            if (panel == null || panel.PlayerSteamIDs == null || panel.PlayerControllers == null)
-            {
-                return null;
-            }
-
-            // The last ID's text is kept, so repeated lookups of one player don't build a new
-            // string.
-            if (steamId != _lastId)
-            {
-                _lastId = steamId;
-                _lastIdText = steamId.ToString();
-            }
-
-            var index = panel.PlayerSteamIDs.IndexOf(_lastIdText);
-            // The two lists are parallel, and the index is checked against the shorter controller
-            // list.
-            return index >= 0 && index < panel.PlayerControllers.Count ? panel.PlayerControllers[index] : null;
-        }
-        catch (Exception)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>A display name for a player, in the players' colours when the game has picked one.</summary>
-    public static string PlayerName(ulong steamId)
-    {
-        var coloured = OnTogetherMods.Shared.PlayerNames.Of(PlayerOf(steamId));
-        if (coloured != null)
-        {
-            // Remembered for when the player can no longer be found.
-            NameTags[steamId] = coloured;
-            return coloured;
-        }
-
-        // Never seen coloured: the plain Steam name.
-        if (!NameTags.TryGetValue(steamId, out var plain))
-        {
-            // The plain name isn't stored, so it's looked up again each time.
-            return OnTogetherMods.Shared.PlayerNames.Plain(LobbyChannel.NameOf(new Steamworks.CSteamID(steamId)));
-        }
-
-        return plain;
-    }
-
-    /// <summary>Players whose names the game has coloured, by Steam ID.</summary>
-    static readonly Dictionary<ulong, string> NameTags = new();
-
-    #endregion
-
-    #region Time and seats
-
-    /// <summary>Seconds on a clock everyone in a lobby agrees on, now.</summary>
-    /// <remarks>
-    /// The network's synced tick times the tick length, or local time when not connected.
-    /// </remarks>
-    public static double SharedTime
-    {
-        get
-        {
-            var network = NetworkManager.main;
-            if (network != null && (network.isClient || network.isServer))
-            {
-                var ticks = network.tickModule;
-                if (ticks != null)
-                {
-                    return ticks.syncedPreciseTick * ticks.tickDeltaDouble;
-                }
-            }
-
-            // Local time differs between machines, so formations only line up while connected.
-            return Time.timeAsDouble;
-        }
-    }
-
-    /// <summary>
-    /// Puts the player's tail soft bone back to rest, after snapping the player by more than a step.
-    /// </summary>
-    static void ResetTail(PlayerFocusController me)
-    {
-        var customization = me.GetComponent<PlayerCustomizationController>();
-        if (customization == null
-            || !customization.OutfitMeshRenderers.TryGetValue(OutfitType.Tail, out var tailRenderer)
-            || tailRenderer == null
-            || tailRenderer.transform.parent == null)
-        {
-            return;
-        }
-
-        // The bone sits on the renderer's parent.
-        var bone = tailRenderer.transform.parent.GetComponent<EZhex1991.EZSoftBone.EZSoftBone>();
-        if (bone != null)
-        {
-            bone.SetRestState();
-        }
-    }
-
-    #endregion
 }

@@ -1,28 +1,31 @@
 namespace DeskSwarm;
 
-/// <summary>16x16 pixel art of a flying desk, one string per row.</summary>
+/// <summary>
+/// The icon's 16x16 pixel art, one string per row.
+/// </summary>
 internal static class Icon
 {
     /// <summary>
-    /// Keep 16 rows of 16 characters each.
+    /// There must be sixteen strings of exactly sixteen characters each. The row number is in each
+    /// trailing comment, starting at 0.
     /// </summary>
-    public static readonly string[] Pixels =
+    public static readonly string[] Pixels = new[]
     {
-        "................",
-        ".GGGGGG..GGGGGG.",
-        "...KgK....KgK...",
-        "....g......g....",
-        "....g.KKKK.g....",
-        "....g.KLUK.g....",
-        "....g.KUUK.g....",
-        "KKKKKKKKKKKKKKKK",
-        "KbbbbbbbbbbbbbbK",
-        "KKKKKKKKKKKKKKKK",
-        ".KBK........KBK.",
-        ".KBK........KBK.",
-        ".KKK........KKK.",
-        "................",
-        "..L..L....L..L..",
-        ".L..L....L..L...",
+        "................", // 0
+        ".GGGGGG..GGGGGG.", // 1
+        "...KgK....KgK...", // 2
+        "....g......g....", // 3
+        "....g.KKKK.g....", // 4
+        "....g.KLUK.g....", // 5
+        "....g.KUUK.g....", // 6
+        "KKKKKKKKKKKKKKKK", // 7
+        "KbbbbbbbbbbbbbbK", // 8
+        "KKKKKKKKKKKKKKKK", // 9
+        ".KBK........KBK.", // 10
+        ".KBK........KBK.", // 11
+        ".KKK........KKK.", // 12
+        "................", // 13
+        "..L..L....L..L..", // 14
+        ".L..L....L..L...", // 15
     };
 }

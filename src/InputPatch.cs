@@ -5,6 +5,10 @@ using UnityEngine;
 namespace DeskSwarm;
 
 /// <summary>Keeps the mod's keys and the mouse over its window away from the game's input manager.</summary>
+/// <remarks>
+/// While we fly, a press of the stand-up key that's also bound to flying up or down is hidden from
+/// the game, so it doesn't stand the desk up. Clicks over the window don't reach the world either.
+/// </remarks>
 [HarmonyPatch(typeof(InputManager), "Update")]
 static class InputPatch
 {
@@ -14,10 +18,13 @@ static class InputPatch
     static void Postfix(InputManager __instance)
     {
         // Clicks over the mod's window don't reach the game.
+        // A click on the window isn't a click in the world.
         if (SwarmController.IsMouseOverWindow)
         {
             SetMouse0Down(__instance, false);
         }
+
+        // The window-click check above runs even when we aren't piloting.
 
         // While piloting, the up or down key must not also stand you up when it shares the
         // game's stand-up key.
@@ -26,9 +33,11 @@ static class InputPatch
             var standUp = Game.StandUpKey();
             var settings = Plugin.Settings;
 
+            // Only when the stand-up key is one of the flying keys, and nothing has locked the input.
             if (settings.UpKey.Value == standUp || settings.DownKey.Value == standUp)
             {
                 // Left alone while the game's input is locked.
+                // While input is locked, the game's own space press is left untouched.
                 if (MonoSingleton<TaskManager>.I.LockState == LockState.Unlocked)
                 {
                     SetSpaceDown(__instance, false);
@@ -46,6 +55,9 @@ static class InputPatch
             AccessTools.PropertySetter(typeof(InputManager), property));
     }
 
+    /// <summary>
+    /// Both setters are bound once when the class loads, not on every frame.
+    /// </summary>
     static readonly Action<InputManager, bool> SetMouse0Down = Setter(nameof(InputManager.IsMouseButton0Down));
     static readonly Action<InputManager, bool> SetSpaceDown = Setter(nameof(InputManager.IsSpaceKeyDown));
 }

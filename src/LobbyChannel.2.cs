@@ -9,92 +9,8 @@ namespace DeskSwarm;
 /// The only transport: lobby chat messages, which the whole lobby hears and none of it can be sent
 /// to alone.
 /// </summary>
-internal sealed class LobbyChannel
+internal sealed partial class LobbyChannel
 {
-    /// <summary>
-    /// Every message starts with this word and a space. Incoming lines whose first word differs are
-    /// dropped.
-    /// </summary>
-    private const string Tag = "OTDS1";
-
-    /// <summary>
-    /// Each chat entry is read into this one buffer, which holds 4096 bytes at most.
-    /// </summary>
-    private readonly byte[] _buffer = new byte[4096];
-    private Callback<LobbyChatMsg_t> _chatMsg;
-    private Callback<LobbyChatUpdate_t> _chatUpdate;
-    private float _nextPoll;
-
-    /// <summary>The lobby we're in, as the game knows it; Nil otherwise.</summary>
-    public CSteamID Lobby { get; private set; } = CSteamID.Nil;
-
-    /// <summary>Us.</summary>
-    public CSteamID Me { get; private set; } = CSteamID.Nil;
-
-    public bool InLobby => Lobby != CSteamID.Nil;
-
-    /// <summary>(sender, words after the tag). Delivered on the game's main thread.</summary>
-    public event Action<CSteamID, string[]> MessageReceived;
-
-    /// <summary>A Steam member left for any reason.</summary>
-    public event Action<CSteamID> MemberLeft;
-
-    /// <summary>The lobby we're in changed, started, or ended.</summary>
-    public event Action LobbyChanged;
-
-    // --- discovery ----------------------------------------------------------------------------
-
-    /// <summary>
-    /// Once a second, reads which lobby the game is in; on the first lobby it hooks Steam's
-    /// lobby chat callbacks.
-    /// </summary>
-    public void Poll()
-    {
-        // Unscaled time keeps the poll at once a second regardless of the game's time scale.
-        if (Time.unscaledTime < _nextPoll) return;
-        _nextPoll = Time.unscaledTime + 1f;
-
-        CSteamID now = ReadLobby();
-        // Events fire only when the lobby id actually changes.
-        if (now == Lobby) return;
-
-        Lobby = now;
-
-        if (InLobby)
-        {
-            Me = SteamUser.GetSteamID();
-            // Each callback is created once and kept, so rejoining a lobby never registers a
-            // second handler.
-            _chatMsg ??= Callback<LobbyChatMsg_t>.Create(OnChatMsg);
-            _chatUpdate ??= Callback<LobbyChatUpdate_t>.Create(OnChatUpdate);
-        }
-
-        Plugin.Log.LogInfo(InLobby ? $"In lobby {Lobby}." : "Left the lobby.");
-        LobbyChanged?.Invoke();
-    }
-
-    // --- transport ----------------------------------------------------------------------------
-
-    /// <summary>Returns false when Steam didn't take the message, so the log says which sends vanished.</summary>
-    public bool Send(string message)
-    {
-        if (!InLobby) return false;
-
-        // Encoding.ASCII turns any non-ASCII character into '?'.
-        byte[] bytes = Encoding.ASCII.GetBytes(Tag + " " + message);
-        bool ok = SteamMatchmaking.SendLobbyChatMsg(Lobby, bytes, bytes.Length);
-        if (!ok) Plugin.Log.LogWarning($"Steam didn't send \"{message}\".");
-        else if (Plugin.Settings.DebugLog.Value) Plugin.Log.LogInfo($"Sent: {message}");
-        return ok;
-    }
-
-    /// <summary>A member's Steam name; the id when Steam can't be asked.</summary>
-    public static string NameOf(CSteamID id)
-    {
-        try { return SteamFriends.GetFriendPersonaName(id); }
-        catch (Exception) { return id.ToString(); }
-    }
-
     // --- internals ------------------------------------------------------------------------------
 
     private void OnChatMsg(LobbyChatMsg_t msg)
@@ -106,18 +22,21 @@ internal sealed class LobbyChannel
             Lobby, (int)msg.m_iChatID, out CSteamID sender, _buffer, _buffer.Length, out _
         );
         // Our own messages come back to us as well and are skipped here.
+        // Steam delivers our own messages back to us too.
         if (length <= 0 || sender == Me) return;
 
         string text = Encoding.ASCII.GetString(_buffer, 0, length).TrimEnd('\0');
         string[] parts = text.Split(' ');
         // A message needs the tag plus at least one word. Splitting on single spaces turns a
         // double space into an empty word.
+        // A message needs the tag and at least one word.
         if (parts.Length < 2 || parts[0] != Tag) return;
 
         try
         {
             // A handler's exception is logged here instead of escaping into Steam's callback
             // dispatch.
+            // A failing handler is logged, so later messages are still read.
             MessageReceived?.Invoke(sender, parts.AsSpan(1).ToArray());
         }
         catch (Exception ex)
@@ -130,6 +49,7 @@ internal sealed class LobbyChannel
     {
         if (update.m_ulSteamIDLobby != Lobby.m_SteamID) return;
         // Any one of the four leave-type flags counts. Entering the lobby is ignored.
+        // These are bit flags, and any one of them counts as leaving.
         if ((update.m_rgfChatMemberStateChange
             & (uint)(EChatMemberStateChange.k_EChatMemberStateChangeLeft
                 | EChatMemberStateChange.k_EChatMemberStateChangeDisconnected
@@ -140,6 +60,7 @@ internal sealed class LobbyChannel
     }
 
     /// <summary>The game's lobby id, or Nil when there is no lobby with members.</summary>
+    /// <remarks>The lobby we're in, if any of its members are here.</remarks>
     private static CSteamID ReadLobby()
     {
         try
@@ -150,6 +71,7 @@ internal sealed class LobbyChannel
 
             var id = new CSteamID(raw);
             // A parsed code whose lobby has no members counts as no lobby.
+            // A code we once were in, read back after we've gone: trust it only while someone's there.
             return SteamMatchmaking.GetNumLobbyMembers(id) > 0 ? id : CSteamID.Nil;
         }
         catch (Exception)

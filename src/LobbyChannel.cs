@@ -8,10 +8,12 @@ namespace DeskSwarm;
 /// <remarks>
 /// Messages are space-separated words after a tag; the words after the tag are handed on as they are.
 /// </remarks>
-internal sealed class LobbyChannel
+internal sealed partial class LobbyChannel
 {
     /// <summary>
     /// The first word of every mod message. Text without it is ignored.
+    /// Every message starts with this word and a space. Incoming lines whose first word differs are
+    /// dropped.
     /// </summary>
     const string Tag = "OTDS1";
     /// <summary>
@@ -20,6 +22,7 @@ internal sealed class LobbyChannel
     const int Buffer = 4096;
 
     /// <summary>The lobby we're in, or Nil.</summary>
+    /// <remarks>The lobby we're in, as the game knows it; Nil otherwise.</remarks>
     public CSteamID Lobby { get; private set; } = CSteamID.Nil;
 
     /// <summary>Our own Steam ID, to tell our messages apart from everyone else's.</summary>
@@ -28,6 +31,7 @@ internal sealed class LobbyChannel
     public bool InLobby => Lobby != CSteamID.Nil;
 
     /// <summary>A message from another member.</summary>
+    /// <remarks>(sender, words after the tag). Delivered on the game's main thread.</remarks>
     public event Action<CSteamID, string[]> MessageReceived;
 
     /// <summary>Someone left or disconnected from our lobby.</summary>
@@ -54,9 +58,11 @@ internal sealed class LobbyChannel
         }
 
         // Unscaled time, so the check keeps running when game time is slowed or paused.
+        // Unscaled time keeps the poll at once a second regardless of the game's time scale.
         _nextPoll = Time.unscaledTime + 1;
 
         var lobby = ReadLobby();
+        // Events fire only when the lobby id actually changes.
         if (lobby == Lobby)
         {
             return;
@@ -67,6 +73,8 @@ internal sealed class LobbyChannel
         {
             Me = SteamUser.GetSteamID();
             // Created once and kept. Both handlers drop anything not from the current lobby.
+            // Each callback is created once and kept, so rejoining a lobby never registers a
+            // second handler.
             _chatMsg ??= Callback<LobbyChatMsg_t>.Create(OnChatMsg);
             _chatUpdate ??= Callback<LobbyChatUpdate_t>.Create(OnChatUpdate);
         }
@@ -76,6 +84,7 @@ internal sealed class LobbyChannel
     }
 
     /// <summary>Sends a message to the whole lobby. Returns false if there's no lobby or Steam refused it.</summary>
+    /// <remarks>Returns false when Steam didn't take the message, so the log says which sends vanished.</remarks>
     public bool Send(string message)
     {
         if (!InLobby)
@@ -83,6 +92,7 @@ internal sealed class LobbyChannel
             return false;
         }
 
+        // Encoding.ASCII turns any non-ASCII character into '?'.
         // ASCII turns non-ASCII characters into '?'. Words can't contain spaces, since receivers
         // split on them.
         var data = System.Text.Encoding.ASCII.GetBytes($"{Tag} {message}");
@@ -100,6 +110,7 @@ internal sealed class LobbyChannel
     }
 
     /// <summary>A member's display name, falling back to their Steam ID.</summary>
+    /// <remarks>A member's Steam name; the id when Steam can't be asked.</remarks>
     public static string NameOf(CSteamID id)
     {
         try
@@ -109,80 +120,6 @@ internal sealed class LobbyChannel
         catch (Exception)
         {
             return id.ToString();
-        }
-    }
-
-    /// <summary>The lobby we're in, if any of its members are here.</summary>
-    static CSteamID ReadLobby()
-    {
-        try
-        {
-            var manager = MonoSingleton<MultiplayerManager>.I;
-            if (manager == null || !ulong.TryParse(manager.LobbyCode, out var value) || value == 0)
-            {
-                return CSteamID.Nil;
-            }
-
-            var lobby = new CSteamID(value);
-
-            // A code we once were in, read back after we've gone: trust it only while someone's there.
-            return SteamMatchmaking.GetNumLobbyMembers(lobby) > 0 ? lobby : CSteamID.Nil;
-        }
-        catch (Exception)
-        {
-            return CSteamID.Nil;
-        }
-    }
-
-    void OnChatMsg(LobbyChatMsg_t msg)
-    {
-        if (msg.m_ulSteamIDLobby != Lobby.m_SteamID)
-        {
-            return;
-        }
-
-        var length = SteamMatchmaking.GetLobbyChatEntry(Lobby, (int)msg.m_iChatID, out var user, _buffer, _buffer.Length, out _);
-        // Steam delivers our own messages back to us too.
-        if (length <= 0 || user == Me)
-        {
-            return;
-        }
-
-        var text = System.Text.Encoding.ASCII.GetString(_buffer, 0, length).TrimEnd('\0');
-        var parts = text.Split(' ');
-        // A message needs the tag and at least one word.
-        if (parts.Length < 2 || parts[0] != Tag)
-        {
-            return;
-        }
-
-        try
-        {
-            // A failing handler is logged, so later messages are still read.
-            MessageReceived?.Invoke(user, parts.AsSpan(1).ToArray());
-        }
-        catch (Exception e)
-        {
-            Plugin.Log.LogError($"Failed to handle \"{text}\" from {NameOf(user)}: {e}");
-        }
-    }
-
-    void OnChatUpdate(LobbyChatUpdate_t update)
-    {
-        if (update.m_ulSteamIDLobby != Lobby.m_SteamID)
-        {
-            return;
-        }
-
-        const uint Gone = (uint)(EChatMemberStateChange.k_EChatMemberStateChangeLeft
-            | EChatMemberStateChange.k_EChatMemberStateChangeDisconnected
-            | EChatMemberStateChange.k_EChatMemberStateChangeKicked
-            | EChatMemberStateChange.k_EChatMemberStateChangeBanned);
-
-        // These are bit flags, and any one of them counts as leaving.
-        if ((update.m_rgfChatMemberStateChange & Gone) != 0)
-        {
-            MemberLeft?.Invoke(new CSteamID(update.m_ulSteamIDUserChanged));
         }
     }
 }

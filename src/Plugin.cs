@@ -6,10 +6,12 @@ using UnityEngine;
 namespace DeskSwarm;
 
 [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-public class Plugin : BaseUnityPlugin
+public partial class Plugin : BaseUnityPlugin
 {
     /// <summary>
     /// Also the Harmony ID and the config file's name, so changing it starts a fresh config.
+    /// This GUID is also the Harmony id and names BepInEx's config file, so changing it loses saved
+    /// settings.
     /// </summary>
     public const string PluginGuid = "cylatec.ontogether.deskswarm";
     public const string PluginName = "Desk Swarm";
@@ -18,8 +20,6 @@ public class Plugin : BaseUnityPlugin
     internal static ManualLogSource Log;
     internal static Settings Settings;
 
-    GameObject _host;
-
     void Awake()
     {
         Log = Logger;
@@ -27,6 +27,8 @@ public class Plugin : BaseUnityPlugin
 
         // Applies every HarmonyPatch class in this assembly, including the input and focus
         // patches.
+        // Patches are applied before the controller exists, so patch code must cope with a null
+        // Instance.
         new Harmony(PluginGuid).PatchAll();
         OnTogetherMods.Shared.IconBar.Patch();
 
@@ -34,17 +36,11 @@ public class Plugin : BaseUnityPlugin
         _host = new GameObject("DeskSwarm");
         _host.hideFlags = HideFlags.HideAndDontSave;
         // Keeps the controller alive across scene loads.
+        // The host survives scene loads and lives as long as the plugin does.
         DontDestroyOnLoad(_host);
         _host.AddComponent<SwarmController>();
+        ShellCommands.Register();
 
         Log.LogInfo($"{PluginName} {PluginVersion} loaded. Press {Settings.WindowKey.Value} to open its window.");
-    }
-
-    void OnDestroy()
-    {
-        if (_host != null)
-        {
-            Destroy(_host);
-        }
     }
 }

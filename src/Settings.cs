@@ -4,38 +4,30 @@ using UnityEngine;
 namespace DeskSwarm;
 
 /// <summary>All configuration.</summary>
-internal sealed class Settings
+internal sealed partial class Settings
 {
-    public readonly ConfigEntry<KeyCode> WindowKey;
-    public readonly ConfigEntry<KeyCode> FlyKey;
-    public readonly ConfigEntry<KeyCode> UpKey;
-    public readonly ConfigEntry<KeyCode> DownKey;
-
-    public readonly ConfigEntry<float> FlySpeed;
-    public readonly ConfigEntry<float> ClimbSpeed;
-    public readonly ConfigEntry<bool> Tilt;
+    /// <summary>Flies through buildings, never down through ground or water; followers take the leader's.</summary>
     public readonly ConfigEntry<bool> ThroughBuildings;
-
-    public readonly ConfigEntry<Formation> StartFormation;
-
-    public readonly ConfigEntry<bool> ShowNotices;
-    public readonly ConfigEntry<bool> ShowIcon;
-    public readonly ConfigEntry<bool> DebugLog;
 
     public Settings(ConfigFile config)
     {
         // Section and key names are what the config file stores. Renaming one loses the saved
         // value.
+        // Section and key names are what's stored in the config file. Renaming either drops the
+        // saved value.
         WindowKey = config.Bind("Keys", "WindowKey", KeyCode.F11,
             $"Shows or hides the {Plugin.PluginName} window.");
 
         // None leaves the key unbound.
+        // With None the key never fires, so flight starts only from the window or the icon.
         FlyKey = config.Bind("Keys", "FlyKey", KeyCode.None,
             "Takes off or stops flying while you're sitting at your desk. None by default: " +
             "use the window's button or right-click the icon.");
 
         // When this or DownKey equals the game's stand-up key, InputPatch suppresses standing up
         // while piloting.
+        // Space is also the game's default stand-up key. InputPatch hides that press while flying
+        // only when the two keys match.
         UpKey = config.Bind("Keys", "UpKey", KeyCode.Space,
             "Flies up while you're flying your desk. While you fly, this key doesn't stand " +
             "you up: stop flying first.");
@@ -44,10 +36,12 @@ internal sealed class Settings
             "Flies down while you're flying your desk.");
 
         // BepInEx keeps the value within the acceptable range.
+        // BepInEx clamps values outside 1 to 20, so an edited 50 loads as 20.
         FlySpeed = config.Bind("Flying", "FlySpeed", 6f,
             new ConfigDescription("How fast your desk flies with the movement keys, in metres per second.",
                 new AcceptableValueRange<float>(1, 20)));
 
+        // This range is 0.5 to 10, with out-of-range values clamped the same way.
         ClimbSpeed = config.Bind("Flying", "ClimbSpeed", 3f,
             new ConfigDescription("How fast your desk flies up and down, in metres per second.",
                 new AcceptableValueRange<float>(0.5f, 10)));

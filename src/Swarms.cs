@@ -7,20 +7,6 @@ using UnityEngine;
 
 namespace DeskSwarm;
 
-/// <summary>One swarm: who leads it, in what formation, and who follows in what order.</summary>
-internal sealed class Swarm
-{
-    public ulong Leader;
-    public Formation Formation;
-    /// <summary>
-    /// Spread is a multiplier kept within MinSpread and MaxSpread and sent on the wire as tenths.
-    /// </summary>
-    public float Spread = 1f;
-
-    /// <summary>Followers in spot order.</summary>
-    public readonly List<ulong> Members = new();
-}
-
 /// <summary>
 /// Start, join, leave and grow a swarm through lobby messages.
 /// </summary>
@@ -110,7 +96,7 @@ internal sealed class Swarms
         if (Following != 0)
             Leave();
 
-        Mine = new Swarm { Leader = Me, Formation = S.StartFormation.Value };
+        Mine = new Swarm { Leader = Me, Formation = S.StartFormation.Value, Through = S.ThroughBuildings.Value };
         Broadcast();
         Plugin.Log.LogInfo("Started a swarm.");
     }
@@ -161,6 +147,15 @@ internal sealed class Swarms
         }
     }
 
+    public void SetThrough(bool through)
+    {
+        if (Mine != null && Mine.Through != through)
+        {
+            Mine.Through = through;
+            Broadcast();
+        }
+    }
+
     public void SetSpread(float spread)
     {
         // Rounded to tenths to match the wire format, then clamped; 1.04 becomes 1.0, 0.4 becomes
@@ -180,8 +175,9 @@ internal sealed class Swarms
             return;
         // Member IDs follow the spread in spot order, each preceded by a space.
         var members = string.Concat(Mine.Members.Select(id => " " + id));
-        // Spread goes as whole tenths in invariant form, so 1.2 is sent as 12.
-        _lobby.Send($"SWARM {Mine.Formation} {Mathf.RoundToInt(Mine.Spread * 10f)}{members}");
+        // Spread goes as whole tenths in invariant form, so 1.2 is sent as 12. THROUGH comes last, where
+        // a reader that doesn't know it skips it as an unparsable member ID.
+        _lobby.Send($"SWARM {Mine.Formation} {Mathf.RoundToInt(Mine.Spread * 10f)}{members}{(Mine.Through ? " THROUGH" : "")}");
     }
 
     private void Tell(string text) => Notice?.Invoke(text);
@@ -292,6 +288,7 @@ internal sealed class Swarms
 
         swarm.Formation = formation;
         swarm.Spread = Mathf.Clamp(spread / 10f, MinSpread, MaxSpread);
+        swarm.Through = Array.IndexOf(words, "THROUGH", 3) >= 0;
         swarm.Members.Clear();
         // The member list is rebuilt from scratch, skipping the leader itself, duplicates,
         // unparsable IDs, and anything past MaxFollowers.
