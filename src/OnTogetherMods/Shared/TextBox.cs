@@ -78,8 +78,7 @@ namespace OnTogetherMods.Shared
 
             // The rect is measured from the screen's top-left with y going down. The box is
             // anchored top-left, so y is negated: a rect at y 40 sits at -40.
-            _box.anchoredPosition = new Vector2(rect.x, -rect.y);
-            _box.sizeDelta = rect.size;
+            Place(_box, rect);
             _drawnFrame = Time.frameCount;
         }
 
@@ -137,44 +136,11 @@ namespace OnTogetherMods.Shared
 
         private void Build()
         {
-            _root = new GameObject("OnTogetherMods " + _name);
-            Object.DontDestroyOnLoad(_root);
-
-            // An overlay canvas, sorted above everything else.
-            Canvas canvas = _root.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = 32766;
-
-            CanvasScaler scaler = _root.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
-            // Scales by height alone: at 1280×720 everything is drawn at two-thirds of its
-            // 1080-high size.
-            scaler.matchWidthOrHeight = 1f;
-
-            var boxObj = new GameObject("Box", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
-            boxObj.transform.SetParent(_root.transform, false);
-            _box = (RectTransform)boxObj.transform;
-            // With anchor and pivot at the top-left, anchoredPosition is the box's top-left
-            // corner.
-            _box.anchorMin = _box.anchorMax = _box.pivot = new Vector2(0f, 1f);
-            var image = boxObj.GetComponent<Image>();
-            image.raycastTarget = false;
-            Sprite frame = BoxSprite();
-            if (frame != null)
-            {
-                image.sprite = frame;
-                image.type = Image.Type.Sliced;
-            }
-            else
-            {
-                // A plain translucent backing, used when the skin has no box texture.
-                image.color = new Color(0f, 0f, 0f, 0.65f);
-            }
+            _root = MakeCanvas("OnTogetherMods " + _name);
+            _box = (RectTransform)MakeBox(_root.transform).transform;
 
             var textObj = new GameObject("Text", typeof(RectTransform), typeof(CanvasRenderer));
-            textObj.transform.SetParent(boxObj.transform, false);
+            textObj.transform.SetParent(_box, false);
             RectTransform textRect = (RectTransform)textObj.transform;
             textRect.anchorMin = Vector2.zero;
             textRect.anchorMax = Vector2.one;
@@ -193,6 +159,61 @@ namespace OnTogetherMods.Shared
 
             // Starts hidden; Prepare and LateUpdate decide when it shows.
             _root.SetActive(false);
+        }
+
+        /// An overlay canvas of our own, laid out for a 1080-high screen, that lives across scene
+        /// loads.
+        internal static GameObject MakeCanvas(string name)
+        {
+            var root = new GameObject(name);
+            Object.DontDestroyOnLoad(root);
+
+            // An overlay canvas, sorted above everything else.
+            Canvas canvas = root.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = 32766;
+
+            CanvasScaler scaler = root.AddComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
+            // Scales by height alone: at 1280×720 everything is drawn at two-thirds of its
+            // 1080-high size.
+            scaler.matchWidthOrHeight = 1f;
+            return root;
+        }
+
+        /// A box in the game's box art, anchored at its top-left corner.
+        internal static GameObject MakeBox(Transform parent)
+        {
+            var boxObj = new GameObject("Box", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
+            boxObj.transform.SetParent(parent, false);
+            var box = (RectTransform)boxObj.transform;
+            // With anchor and pivot at the top-left, anchoredPosition is the box's top-left
+            // corner.
+            box.anchorMin = box.anchorMax = box.pivot = new Vector2(0f, 1f);
+            var image = boxObj.GetComponent<Image>();
+            image.raycastTarget = false;
+            Sprite frame = BoxSprite();
+            if (frame != null)
+            {
+                image.sprite = frame;
+                image.type = Image.Type.Sliced;
+            }
+            else
+            {
+                // A plain translucent backing, used when the skin has no box texture.
+                image.color = new Color(0f, 0f, 0f, 0.65f);
+            }
+
+            return boxObj;
+        }
+
+        /// Places a top-left anchored rect at a rect measured from the screen's top-left, y down.
+        internal static void Place(RectTransform target, Rect rect)
+        {
+            target.anchoredPosition = new Vector2(rect.x, -rect.y);
+            target.sizeDelta = rect.size;
         }
 
         /// The game's box art, as a sprite sliced from its own box texture by the same borders
