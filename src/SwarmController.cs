@@ -45,7 +45,11 @@ internal sealed partial class SwarmController : MonoBehaviour
     public Swarms SwarmList => _swarms;
     public bool Piloting => _flight.Piloting;
     public bool CanFly => Game.CanFly(Game.Me);
-    public void CommandToggleFlying() => ToggleFlying();
+    public void CommandToggleFlying()
+    {
+        _me = Game.Me;
+        ToggleFlying();
+    }
 
     void OnGUI()
     {
