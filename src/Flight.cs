@@ -458,9 +458,10 @@ namespace DeskSwarm
         }
 
         /// <summary>
-        /// The surface just below a point, no lower than the sea.
+        /// The surface just below a point, no lower than the sea. The search reaches the bob height
+        /// below the point, where a desk lifted off the surface by its bob still finds it.
         /// </summary>
-        private float Floor(Vector3 at, bool through) => Highest(at + Vector3.up * GroundSearch, GroundSearch, through);
+        private float Floor(Vector3 at, bool through) => Highest(at + Vector3.up * GroundSearch, GroundSearch + BobHeight, through);
 
         /// <summary>
         /// The ground a landing slot comes down to: searched from a little above the leader, and
