@@ -113,7 +113,7 @@ public sealed class Host
     // frame, as a hand would, then presses for one frame; one more frame runs after the release.
     static string Click(string text, int button)
     {
-        var target = GUI.Drawn.LastOrDefault(d => text == "icon" ? d.Image != null : d.Kind is "button" or "toggle" && d.Text == text);
+        var target = GUI.Drawn.LastOrDefault(d => text == "icon" ? d.Image != null : d.Kind is "button" or "toggle" && d.Text?.Trim() == text);
         if (target == null) return $"! Nothing called {Q(text)} to click in the last frame.";
 
         var r = target.Rect;
