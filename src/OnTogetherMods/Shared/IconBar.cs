@@ -76,9 +76,11 @@ namespace OnTogetherMods.Shared
 
         private static void AfterInput(InputManager __instance)
         {
-            foreach (Rect rect in Drawn.Values)
+            var icons = PanelStack.Shared<int[]>(Key);
+            foreach (var drawn in Drawn)
             {
-                if (Over(rect))
+                // Only an icon drawn lately is there to click.
+                if (Time.frameCount - icons[drawn.Key][1] <= 2 && Over(drawn.Value))
                 {
                     AccessTools.PropertySetter(typeof(InputManager), nameof(InputManager.IsMouseButton0Down))
                         .Invoke(__instance, new object[] { false });
