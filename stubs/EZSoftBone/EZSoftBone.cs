@@ -1,5 +1,5 @@
 // Stand-in for EZhex1991's EZSoftBone (springy bone chains such as tails): the chain under this object is
-// remembered at rest on Awake, and SetRestState puts it back. Resets are counted for tests.
+// remembered at rest on Awake, and SetRestState puts it back.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,8 +8,6 @@ namespace EZhex1991.EZSoftBone;
 public class EZSoftBone : MonoBehaviour
 {
     readonly List<(Transform, Vector3, Quaternion)> _rest = new();
-
-    public int RestCount { get; private set; }
 
     void Awake() => Remember(transform);
 
@@ -27,6 +25,5 @@ public class EZSoftBone : MonoBehaviour
     {
         foreach (var (bone, position, rotation) in _rest)
             if (bone != null) (bone.localPosition, bone.localRotation) = (position, rotation);
-        RestCount++;
     }
 }

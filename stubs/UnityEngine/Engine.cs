@@ -100,7 +100,6 @@ namespace UnityEngine
         public static double timeAsDouble => _time;
         public static float unscaledTime => (float)_unscaled;
         // The simulated clock, so runs are repeatable.
-        public static float realtimeSinceStartup => (float)_unscaled;
 
         internal static void Advance() { frameCount++; _time += deltaTime; _unscaled += unscaledDeltaTime; }
         internal static void Reset() { frameCount = 0; _time = _unscaled = 0; timeScale = 1f; }
@@ -122,14 +121,11 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Was = new HashSet<KeyCode>(),
-            Down = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Was = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>();
         static Vector2 _mouse;
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => new Vector3(_mouse.x, _mouse.y, 0f);
 
@@ -138,18 +134,16 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool down) => SetKey(KeyCode.Mouse0 + button, down);
         public static void SetMouse(Vector2 bottomLeftPixels) => _mouse = bottomLeftPixels;
 
-        // Down: held now but not at the last latch; Up: the reverse.
+        // Down: held now but not at the last latch.
         internal static void Latch()
         {
             Down.Clear();
-            Up.Clear();
             foreach (KeyCode k in Held) if (!Was.Contains(k)) Down.Add(k);
-            foreach (KeyCode k in Was) if (!Held.Contains(k)) Up.Add(k);
             Was.Clear();
             Was.UnionWith(Held);
         }
 
-        internal static void Reset() { Held.Clear(); Was.Clear(); Down.Clear(); Up.Clear(); _mouse = default; }
+        internal static void Reset() { Held.Clear(); Was.Clear(); Down.Clear(); _mouse = default; }
     }
 
     public static class Screen

@@ -40,7 +40,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1);
-        public static Color black => new(0, 0, 0);
         public static Color clear => new(0, 0, 0, 0);
         public static bool operator ==(Color x, Color y) =>
             MathF.Abs(x.r - y.r) + MathF.Abs(x.g - y.g) + MathF.Abs(x.b - y.b) + MathF.Abs(x.a - y.a) < 1e-5f;
@@ -65,8 +64,6 @@ namespace UnityEngine
         public Vector3 max => center + extents;
         // Faces count as inside / touching.
         public bool Contains(Vector3 p) => Inside(p.x, center.x, extents.x) && Inside(p.y, center.y, extents.y) && Inside(p.z, center.z, extents.z);
-        public bool Intersects(Bounds o) => Inside(o.center.x, center.x, extents.x + o.extents.x)
-            && Inside(o.center.y, center.y, extents.y + o.extents.y) && Inside(o.center.z, center.z, extents.z + o.extents.z);
         static bool Inside(float p, float c, float e) => MathF.Abs(p - c) <= e;
     }
 }

@@ -29,7 +29,6 @@ namespace UnityEngine
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => _name;
         internal virtual void SetName(string value) => _name = value ?? "";
-        public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         internal static bool Alive(Object o) => (object)o != null && !o._destroyed;
@@ -370,7 +369,6 @@ namespace UnityEngine
         public static void Log(object message) => Write(Text(message));
         public static void LogWarning(object message) => Write("Warning: " + Text(message));
         public static void LogError(object message) => Write("Error: " + Text(message));
-        public static void LogException(Exception exception) => LogError(exception);
 
         static string Text(object message) => message == null ? "Null" : message.ToString();
 
