@@ -189,8 +189,7 @@ public class JobTests
         if (Formations.Lands(shape)) spot.y = 1;
         var moves = shape is Formation.Ring or Formation.Wheel or Formation.Twister or Formation.Wave;
         Assert.InRange(Vector3.Distance(Start.At, spot), 0, moves ? 0.8f : 0.1f);
-        World.Despawn(222);
-        Assert.Contains("canvas text \"Looking for Ann...\"", s.Run("wait 0.6", "screen"));
+        Assert.Contains("canvas text \"Looking for Ann...\"", s.Run("player 222 Ann", "wait 0.6", "screen"));
     }
 
     [Theory] // 11. Notices

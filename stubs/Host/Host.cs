@@ -173,7 +173,7 @@ public sealed class Host
         var name = string.Join(" ", rest[..^count]);
         var joined = SteamHost.AddMember(id, name);
         var note = SteamHost.Lobby == 0 ? " (you're in no lobby: lobby ID puts you in one)" : "";
-        if (count == 0) return $"{name} ({id}) is {(joined ? "now " : "")}with you, not spawned{note}";
+        if (count == 0) return $"{name} ({id}) is {(joined ? "now " : "")}with you, {(World.Despawn(id) ? "no longer" : "not")} spawned{note}";
 
         var v = rest[^count..].Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
         var moved = World.PlayerOf(id) != null;
