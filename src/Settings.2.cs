@@ -14,7 +14,7 @@ internal sealed partial class Settings
     /// <summary>Takes off / stops flying. None by default.</summary>
     public readonly ConfigEntry<KeyCode> FlyKey;
 
-    /// <summary>Flies up / down while you're flying your desk.</summary>
+    /// <summary>Flies up while you're flying your desk.</summary>
     public readonly ConfigEntry<KeyCode> UpKey;
 
     /// <summary>
