@@ -192,10 +192,10 @@ internal static class Formations
         }
         case Formation.Stairs:
         {
-            var drop = Mathf.Max(1.4f, 1.6f * spread);
+            var tread = Mathf.Max(1.4f, 1.6f * spread);
             var step = Mathf.Max(0.6f, DeskFront * spread);
             // Positive z is ahead of the leader, so the stairs climb forward and up.
-            var offset = new Vector3(0, step * (index + 1), 1.2f + drop * (index + 1));
+            var offset = new Vector3(0, step * (index + 1), 1.2f + tread * (index + 1));
 
             return leader + heading * offset;
         }
@@ -331,8 +331,8 @@ internal static class Formations
         {
             foreach (var node in path)
             {
-                var drop = node - hop;
-                var span = drop.magnitude;
+                var leg = node - hop;
+                var span = leg.magnitude;
                 // Skips repeated points, which would divide by zero below.
                 if (span < 0.001f)
                 {
@@ -340,7 +340,7 @@ internal static class Formations
                 }
 
                 // This leg's direction, flattened.
-                var level = new Vector3(drop.x, 0, drop.z);
+                var level = new Vector3(leg.x, 0, leg.z);
                 // Only a leg with over 1 cm of level travel changes the heading; a pure climb
                 // keeps the previous one.
                 if (level.sqrMagnitude > 1e-4f)
@@ -351,7 +351,7 @@ internal static class Formations
                 if (span >= left)
                 {
                     yaw = YawOf(-behind);
-                    return hop + drop * (left / span);
+                    return hop + leg * (left / span);
                 }
 
                 left -= span;
@@ -425,9 +425,9 @@ internal static class Formations
             sample += 1;
         }
 
-        var below = lengths[sample] - lengths[sample - 1];
+        var span = lengths[sample] - lengths[sample - 1];
         // Zero-length steps give 0 rather than dividing by zero.
-        var within = below > 0 ? (target - lengths[sample - 1]) / below : 0;
+        var within = span > 0 ? (target - lengths[sample - 1]) / span : 0;
 
         return HeartCurve(2 * Mathf.PI * (sample - 1 + within) / HeartSamples);
     }

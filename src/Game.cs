@@ -82,7 +82,7 @@ internal static partial class Game
         // The 4 in the jump test below is a squared distance, so only a move of more than 2 metres
         // counts as a jump. A 3 metre move gives 9 and resets the tail; a 1.5 metre move gives
         // 2.25 and doesn't.
-        var corrected = (transform.position - position).sqrMagnitude > 4;
+        var jumped = (transform.position - position).sqrMagnitude > 4;
 
         // The jump is measured before this move.
         // How far the desk jumped, measured before it moves: a jump wants the tail put in its
@@ -95,7 +95,7 @@ internal static partial class Game
         // desk faces. A rotation of yaw 90 pitched 10° forward is stored as (0, 90, 0).
         PreFocusRotation(me) = Quaternion.Euler(0, yaw, 0);
 
-        if (corrected)
+        if (jumped)
         {
             ResetTail(me);
         }

@@ -19,7 +19,7 @@ internal sealed partial class LobbyChannel
     /// <summary>
     /// Incoming chat entries are read into this many bytes.
     /// </summary>
-    const int Buffer = 4096;
+    const int BufferSize = 4096;
 
     /// <summary>The lobby we're in, or Nil.</summary>
     /// <remarks>The lobby we're in, as the game knows it; Nil otherwise.</remarks>
@@ -42,7 +42,7 @@ internal sealed partial class LobbyChannel
 
     Callback<LobbyChatMsg_t> _chatMsg;
     Callback<LobbyChatUpdate_t> _chatUpdate;
-    readonly byte[] _buffer = new byte[Buffer];
+    readonly byte[] _buffer = new byte[BufferSize];
     float _nextPoll;
 
     /// <summary>Checks once a second whether we've joined or left the lobby.</summary>

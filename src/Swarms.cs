@@ -236,10 +236,10 @@ internal sealed class Swarms
                 if (Following == from) { Following = 0; Tell($"{Game.PlayerName(from)} ended their swarm"); }
                 break;
             // JOIN and LEAVE name the leader they are for; other clients in the lobby ignore them.
-            case "JOIN" when words.Length >= 2 && ulong.TryParse(words[1], out var onLobby) && onLobby == Me:
+            case "JOIN" when words.Length >= 2 && ulong.TryParse(words[1], out var leader) && leader == Me:
                 ReceiveJoin(from);
                 break;
-            case "LEAVE" when words.Length >= 2 && ulong.TryParse(words[1], out var fromLobby) && fromLobby == Me:
+            case "LEAVE" when words.Length >= 2 && ulong.TryParse(words[1], out var leader) && leader == Me:
                 if (Mine != null && Mine.Members.Remove(from))
                 {
                     Tell($"{Game.PlayerName(from)} left your swarm");
