@@ -111,7 +111,7 @@ internal static class Formations
             var radius = Mathf.Max(2.6f * spread, count * spacing / (2 * Mathf.PI));
             // Turning at 1 / radius radians per second moves every ring desk at 1 m/s, whatever
             // its size.
-            var angle = 2 * Mathf.PI * index / count + Spin(time, 1 / radius);
+            var angle = 2 * Mathf.PI * index / count + Spin(time, OrbitSpeed / radius);
             var offset = new Vector3(radius * Mathf.Sin(angle), 1, radius * Mathf.Cos(angle));
 
             yaw = RoundYaw(angle);
@@ -159,7 +159,7 @@ internal static class Formations
         case Formation.Wheel:
         {
             var radius = Mathf.Max(2.4f * spread, count * spacing / (2 * Mathf.PI));
-            var angle = 2 * Mathf.PI * index / count + Spin(time, 1 / radius);
+            var angle = 2 * Mathf.PI * index / count + Spin(time, OrbitSpeed / radius);
             // The wheel stands upright across the heading, its bottom 2.2 m and its top 2.2 + 2 *
             // radius above the leader.
             var offset = new Vector3(radius * Mathf.Sin(angle), 2.2f + radius * (1 + Mathf.Cos(angle)), 0);

@@ -109,7 +109,7 @@ internal static class ShellCommands
                 // the typed one.
                 if (!float.TryParse(rest, System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out float spread))
-                    return $"! Usage: swarm spread <{0.6f:0.0}-{2f:0.0}> (it's {swarms.Mine.Spread:0.0} now).";
+                    return $"! Usage: swarm spread <{Swarms.MinSpread:0.0}-{Swarms.MaxSpread:0.0}> (it's {swarms.Mine.Spread:0.0} now).";
                 swarms.SetSpread(spread);
                 return $"Spread: {swarms.Mine.Spread:0.0}x.";
 

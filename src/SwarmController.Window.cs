@@ -225,8 +225,8 @@ internal sealed partial class SwarmController : MonoBehaviour
         // pixels.
         // Panel sizes are for a 1080 tall screen. At 1440 the scale is 1.333, so the click area
         // matches the drawn window.
-        var posted = (float)Screen.height / 1080f;
-        _screenRect = new Rect(window.x * posted, window.y * posted, window.width * posted, window.height * posted);
+        var scale = Screen.height / PanelStack.LayoutHeight;
+        _screenRect = new Rect(window.x * scale, window.y * scale, window.width * scale, window.height * scale);
         _drawnFrame = Time.frameCount;
 
         _canvas.Back(window);
